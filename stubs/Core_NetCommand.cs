@@ -102,7 +102,7 @@ namespace Network_Service_Core
         {
             lock (lstConnections)
             {
-                foreach (TcpClient client in lstConnections.ToArray())
+                foreach (TcpClient client in lstConnections)
                 {
                     try
                     {
