@@ -74,7 +74,7 @@ namespace FileSynchronizer
                 if (!File.Exists(CoreConfig.ConfigFileName.Trim()))
                 {
                     CoreConfig.MakeLog("Inexistent configuration file");
-                    this.OnStop();
+                    this.Stop();
                     return;
                 }
                 //Read synchronization frequency
@@ -92,7 +92,7 @@ namespace FileSynchronizer
                 if (sPort == 0)
                 {
                     CoreConfig.MakeLog("Illegal port");
-                    this.OnStop();
+                    this.Stop();
                     return;
                 }
                 //Read filename
@@ -101,7 +101,7 @@ namespace FileSynchronizer
                 if ((strFileLocation == null) || (strFileLocation.Length == 0))
                 {
                     CoreConfig.MakeLog("Unaccessible file");
-                    this.OnStop();
+                    this.Stop();
                     return;
                 }
                 CoreCmd.OnConnection += new Network_Service_Core
@@ -114,7 +114,7 @@ namespace FileSynchronizer
                     if (!File.Exists(strFileLocation))
                     {
                         CoreConfig.MakeLog("Unaccessible file");
-                        this.OnStop();
+                        this.Stop();
                         return;
                     }
                     FileInfo fileInfo = new FileInfo(strFileLocation);
@@ -122,7 +122,7 @@ namespace FileSynchronizer
                     {
                         CoreConfig.MakeLog(
                             "The file size is too large! This is only a sample service.");
-                        this.OnStop();
+                        this.Stop();
                         return;
                     }
                     //The client may not be connected at the time
@@ -135,7 +135,7 @@ namespace FileSynchronizer
                     else
                     {
                         CoreConfig.MakeLog("Failed to open the port.");
-                        this.OnStop();
+                        this.Stop();
                         return;
                     }
                     CoreConfig.MakeLog(strFileLocation + " will be synchronized to the client every "
@@ -157,7 +157,7 @@ namespace FileSynchronizer
                     else
                     {
                         CoreConfig.MakeLog("Failed to connect to the server.");
-                        this.OnStop();
+                        this.Stop();
                         return;
                     }
                     CoreConfig.MakeLog(strFileLocation
@@ -169,6 +169,7 @@ namespace FileSynchronizer
             catch (Exception ex)
             {
                 CoreConfig.MakeLog(ex.Message);
+                this.Stop();
             }
         }
 
@@ -210,6 +211,7 @@ namespace FileSynchronizer
                 {
                     CoreConfig.MakeLog(
                         "The connection with [" + Remote.Trim() + "] established.");
+                    dtFileTime = DateTime.MinValue; //Send the file to the new client
                 }
                 else
                 {
@@ -238,13 +240,14 @@ namespace FileSynchronizer
                         //This is a file information command; update the file
                         CoreConfig.MakeLog("File Received [ "
                             + byFileData.Length.ToString() + " byte(s) ]");
-                        FileStream fStream = new FileStream(
+                        using (FileStream fStream = new FileStream(
                             strFileLocation.Trim(),
                             FileMode.Create,
                             FileAccess.Write,
-                            FileShare.ReadWrite);
-                        fStream.Write(byFileData, 0, byFileData.Length);
-                        fStream.Close();
+                            FileShare.ReadWrite))
+                        {
+                            fStream.Write(byFileData, 0, byFileData.Length);
+                        }
                     }
                     else
                     {
@@ -269,16 +272,18 @@ namespace FileSynchronizer
                 {
                     FileInfo fileInfo = new FileInfo(strFileLocation.Trim());
 
-                    if (dtFileTime != fileInfo.LastWriteTime)
+                    if ((dtFileTime != fileInfo.LastWriteTime) && (fileInfo.Length <= 4069))
                     {
-                        FileStream fStream = new FileStream(
+                        byte[] byData;
+                        using (FileStream fStream = new FileStream(
                             strFileLocation.Trim(),
                             FileMode.Open,
                             FileAccess.Read,
-                            FileShare.ReadWrite);
-                        byte[] byData = new byte[fStream.Length];
-                        fStream.Read(byData, 0, byData.Length);
-                        fStream.Close();
+                            FileShare.ReadWrite))
+                        {
+                            byData = new byte[fStream.Length];
+                            fStream.Read(byData, 0, byData.Length);
+                        }
                         dtFileTime = fileInfo.LastWriteTime;
 
                         byte[] byCmd = CoreCmd.GeneratePackage(0,

@@ -73,6 +73,12 @@ namespace FileSynchronizer.Tests
             File.WriteAllText(strServerFile, "second version");
             Assert.Equal("second version", ReadWhenEqual(strClientFile, "second version"));
 
+            //A client that connects later gets the unchanged file too
+            client.End();
+            string strLateFile = Path.Combine(strDir, "late.txt");
+            client = Start("127.0.0.1", iPort, strLateFile);
+            Assert.Equal("second version", ReadWhenEqual(strLateFile, "second version"));
+
             client.End();
             server.End();
             Assert.Contains("The file synchronizer stopped.", File.ReadAllText(strLog));
