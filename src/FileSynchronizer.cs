@@ -128,7 +128,7 @@ namespace FileSynchronizer
                     //The client may not be connected at the time
                     CoreCmd.Initialize(true, '?');
                     //Start listening
-                    if (CoreCmd.Start(strIP, (int)sPort))
+                    if (CoreCmd.Start(strIP, sPort))
                     {
                         CoreConfig.MakeLog("The server is in listening state now.");
                     }
@@ -149,7 +149,7 @@ namespace FileSynchronizer
                 {
                     //This is a client, making connection to the server
                     CoreCmd.Initialize(false, '?');
-                    if (CoreCmd.Start(strIP, (int)sPort))
+                    if (CoreCmd.Start(strIP, sPort))
                     {
                         CoreConfig.MakeLog(
                             "The connection with the server established.");
